@@ -1,0 +1,71 @@
+using System.Collections.Generic;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+namespace RepoMenu
+{
+    internal static class Commands
+    {
+        internal static void ClearCache() { cache.Clear(); }
+        static readonly List<Pending> pending = new List<Pending>();
+        static string lastScene = "";
+        struct Pending
+        {
+            public float time;
+            public string command;
+        }
+        internal static bool Run(string command)
+        {
+            DebugCommandHandler h = Game.Commands;
+            if (!Game.Alive(h))
+            {
+                Last = "/" + command + ": command handler not available (load into a level first)";
+                return false;
+            }
+            object r;
+            bool ok = Game.CallResult(h, "Execute", out r, command, true) && r is bool && (bool)r;
+            Last = ok ? ("/" + command + ": sent") : ("/" + command + ": refused (host only / wrong place / not in a run)");
+            return ok;
+        }
+        internal static void RunLater(string command, float seconds)
+        {
+            // Unscaled time makes the delay count real seconds even while the time scale is zero.
+            pending.Add(new Pending { time = Time.unscaledTime + seconds, command = command });
+        }
+        internal static void Tick()
+        {
+            string scene = SceneManager.GetActiveScene().name;
+            if (scene != lastScene)
+            {
+                lastScene = scene;
+                cache.Clear();
+            }
+            // Walking backwards keeps RemoveAt from skipping entries.
+            for (int i = pending.Count - 1; i >= 0; i--)
+            {
+                if (Time.unscaledTime < pending[i].time) continue;
+                string cmd = pending[i].command;
+                // Entries are removed before running, so a failed command is not retried and its
+                // outcome only shows in Last.
+                pending.RemoveAt(i);
+                Run(cmd);
+            }
+        }
+        internal static int PendingCount { get { return pending.Count; } }
+        static readonly Dictionary<string, List<string>> cache = new Dictionary<string, List<string>>();
+        internal static List<string> Suggest(string partial)
+        {
+            List<string> cached;
+            // The cached list instance is shared with callers. Empty results are cached too and
+            // stay until the scene changes or ClearCache runs.
+            if (cache.TryGetValue(partial, out cached)) return cached;
+            List<string> names = new List<string>();
+            DebugCommandHandler h = Game.Commands;
+            object r;
+            if (Game.Alive(h) && Game.CallResult(h, "GetSuggestions", out r, partial, true) && r is IEnumerable<string>)
+                names.AddRange((IEnumerable<string>)r);
+            cache[partial] = names;
+            return names;
+        }
+        internal static string Last = "";
+    }
+}
