@@ -30,6 +30,7 @@ internal class RuleDef
     public string ItemName = "rubber duck";
     public float Cooldown = 1f;
     public int Chance = 100;
+    public float TimerSeconds = 30f;
     /// <summary>
     /// Fields marked JsonIgnore are not saved, so they start from their defaults on every load.
     /// </summary>
@@ -45,4 +46,5 @@ internal class RuleDef
     [JsonIgnore] public float LastFired = -9999f;
     [JsonIgnore] public bool Expanded;
     [JsonIgnore] public float IgnoreUntil;
+    [JsonIgnore] public float NextTimer;
 }

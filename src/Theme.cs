@@ -59,7 +59,7 @@ namespace RepoMenu
 
         // Asset-backed backgrounds: embedded in the DLL, else read from an Assets folder
         // next to it. Missing assets degrade quietly to null.
-        static Texture2D LoadAsset(string name)
+        internal static Texture2D LoadAsset(string name)
         {
             // Any failure, whether a read error or bad image data, becomes null, so a missing
             // asset never stops Init.
@@ -401,7 +401,8 @@ namespace RepoMenu
                 GUI.color = new Color(1f, 1f, 1f, enabled ? 1f : 0.45f);
                 // Inset 4 px, 52x36 switch. The label starts at 68, which leaves a 12 px gap after
                 // the switch.
-                GUI.DrawTexture(new Rect(r.x + 4f, r.y + 1f, 52f, 36f), value ? texSwitchOn : texSwitchOff, ScaleMode.StretchToFill);
+                if (Silly.On) Silly.DrawSwitch(new Rect(r.x + 4f, r.y + 1f, 52f, 36f), label, value, hot);
+                else GUI.DrawTexture(new Rect(r.x + 4f, r.y + 1f, 52f, 36f), value ? texSwitchOn : texSwitchOff, ScaleMode.StretchToFill);
                 // GUI.color is global, so it is reset before drawing anything else.
                 GUI.color = Color.white;
                 GUI.Label(new Rect(r.x + 68f, r.y, r.width - 68f, r.height), label, value ? SwitchLabelOn : SwitchLabel);
