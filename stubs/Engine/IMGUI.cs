@@ -262,6 +262,7 @@ namespace UnityEngine
                 GUI.changed = true;
                 e.Use();
             }
+            else if (e.type == EventType.Repaint && text.Length == 0) GUIPasses.Record("", r, false);   // an empty field still shows where it is
             else if (e.type == EventType.Repaint) GUI.skin.textField.Draw(r, content, false, false, false, GUIUtility.keyboardControl == id);
             return text;
         }

@@ -1,0 +1,70 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using Photon.Pun;
+using RepoMenu;
+using UnityEngine;
+
+/// <summary>
+/// The plug-in is loaded once per test run by the mod-loader stand-in, as the example host does;
+/// each test starts from a fresh level with no rules.
+/// </summary>
+static class Harness
+{
+    static Host host;
+    static readonly StringWriter output = new StringWriter();
+    internal static string LoadLog { get; private set; }
+
+    internal static void Fresh()
+    {
+        if (host == null)
+        {
+            Directory.SetCurrentDirectory(NewFolder());
+            Console.SetOut(output);
+            host = new Host();
+            LoadLog = output.ToString();
+        }
+        if (Tabs.Open) Run("key F1");
+        foreach (var p in PhotonNetwork.PlayerListOthers) LevelBuilder.RemovePlayer(p.ActorNumber);
+        Rules.RuleList.Clear();
+        Rules.Enabled = Rules.DebugLog = true;
+        Features.GodMode = Wanted.OrbitOn = Wanted.OrbitValuables = false;
+        GUIUtility.systemCopyBuffer = Commands.Last = "";
+        LevelBuilder.Build();
+        while (Time.unscaledTime < Rules.SuppressedUntil) EngineHost.Frame();
+        EngineHost.Frame();
+        output.GetStringBuilder().Clear();
+    }
+
+    internal static string NewFolder()
+    {
+        var dir = Path.Combine(Path.GetTempPath(), "repomenu-tests-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(dir);
+        return dir;
+    }
+
+    /// <summary>Runs example host commands; returns what they and the plug-in printed.</summary>
+    internal static string Run(params string[] lines)
+    {
+        int from = output.GetStringBuilder().Length;
+        foreach (var line in lines) host.Exec(line);
+        return output.ToString().Substring(from);
+    }
+
+    /// <summary>Starts the example host as its own process in the folder and feeds it the script.</summary>
+    internal static string Start(string dir, params string[] lines)
+    {
+        var psi = new ProcessStartInfo("dotnet", "\"" + Path.Combine(AppContext.BaseDirectory, "Example.dll") + "\"")
+        { WorkingDirectory = dir, RedirectStandardInput = true, RedirectStandardOutput = true };
+        using var p = Process.Start(psi);
+        p.StandardInput.Write(string.Join("\n", lines) + "\n");
+        p.StandardInput.Close();
+        string text = p.StandardOutput.ReadToEnd();
+        p.WaitForExit();
+        return text;
+    }
+
+    internal static bool Shows(string text) => GUIPasses.Drawn.Any(d => !d.IsTexture && d.Text.Contains(text));
+    internal static Rect Where(string text, int n = 1) => GUIPasses.Drawn.Where(d => !d.IsTexture && d.Text.Contains(text)).Skip(n - 1).First().Rect;
+}
