@@ -164,6 +164,7 @@ public class Host
         {
             if (member != null) { owner = value; type = value?.GetType() ?? throw new ArgumentException(name + " of null"); }
             member = (MemberInfo)type.GetField(name, Any) ?? type.GetProperty(name, Any) ?? throw new ArgumentException("no member " + name);
+            if (owner == null && !(member is FieldInfo { IsStatic: true } || member is PropertyInfo { GetMethod.IsStatic: true })) throw new ArgumentException("no live " + type.Name);
             value = member is FieldInfo f ? f.GetValue(f.IsStatic ? null : owner) : ((PropertyInfo)member).GetValue(owner);
         }
         return value;

@@ -77,6 +77,9 @@ public static class LevelBuilder
             Object.Instantiate(kinds[i].Prefab, spots[i], Quaternion.identity).GetComponent<ValuableObject>().DollarValueSetLogic();
         Object.Instantiate(gun.Prefab, new Vector3(1f, 0.5f, 2f), Quaternion.identity);
         Object.Instantiate(duck.Prefab, new Vector3(-1f, 0.5f, 2f), Quaternion.identity);
+        var hurt = new GameObject("Hurt Collider");
+        hurt.transform.position = you.transform.position;
+        hurt.AddComponent<HurtCollider>().playerCausingHurt = you;
         var extraction = new GameObject("Extraction Point");
         extraction.transform.position = new Vector3(0f, 0f, -15f);
         extraction.AddComponent<ExtractionPoint>();
