@@ -71,12 +71,13 @@ public class Host
         EngineHost.Frame();
     }
 
-    /// <summary>`click TEXT [N]` or `click "TEXT" [N]`: the N-th drawn text that contains TEXT.</summary>
+    /// <summary>`click TEXT [N]`: the N-th drawn text that contains TEXT; `click "TEXT" [N]`: that is TEXT.</summary>
     static void Click(string rest)
     {
         int n = 1;
         string text = rest;
-        if (rest.StartsWith("\""))
+        bool exact = rest.StartsWith("\"");
+        if (exact)
         {
             int end = rest.IndexOf('"', 1);
             text = rest.Substring(1, end - 1);
@@ -87,7 +88,7 @@ public class Host
             int last = rest.LastIndexOf(' ');
             if (last > 0 && int.TryParse(rest.Substring(last + 1), out var k)) { n = k; text = rest.Substring(0, last); }
         }
-        var hit = GUIPasses.Drawn.Where(d => !d.IsTexture && d.Text.Contains(text)).Skip(Math.Max(1, n) - 1).ToList();
+        var hit = GUIPasses.Drawn.Where(d => !d.IsTexture && (exact ? d.Text.Trim() == text : d.Text.Contains(text))).Skip(Math.Max(1, n) - 1).ToList();
         if (hit.Count == 0) { Console.WriteLine("click: nothing drawn shows \"" + text + "\""); return; }
         EngineHost.Click(hit[0].Rect.center);
         Frames();

@@ -65,6 +65,29 @@ static class Harness
         return text;
     }
 
+    /// <summary>Clicks the slider of a Theme.Slider row at the fraction of its length.</summary>
+    internal static void Slide(string label, float fraction, int n = 1)
+    {
+        var all = GUIPasses.Drawn.Where(d => !d.IsTexture).ToList();
+        int i = all.FindIndex(d => d.Text == label);
+        for (int k = 1; k < n; k++) i = all.FindIndex(i + 1, d => d.Text == label);
+        Rect from = all[i].Rect, to = all[i + 1].Rect;
+        float x = from.xMax + 4f + fraction * (to.x - from.xMax - 8f);
+        Run(FormattableString.Invariant($"at {x} {from.y + 5f}"));
+    }
+
+    /// <summary>A rule with the trigger and these actions, each at once, with no cooldown.</summary>
+    internal static RuleDef Rule(int trigger, params int[] actions)
+    {
+        var r = Rules.NewRule();
+        r.Trigger = trigger;
+        r.Cooldown = 0f;
+        r.Steps.Clear();
+        foreach (var a in actions) r.Steps.Add(new RuleStep { Action = a, Delay = 0f });
+        Rules.AddRule(r);
+        return r;
+    }
+
     internal static bool Shows(string text) => GUIPasses.Drawn.Any(d => !d.IsTexture && d.Text.Contains(text));
     internal static Rect Where(string text, int n = 1) => GUIPasses.Drawn.Where(d => !d.IsTexture && d.Text.Contains(text)).Skip(n - 1).First().Rect;
 }
