@@ -52,6 +52,14 @@ static class Harness
         return output.ToString().Substring(from);
     }
 
+    /// <summary>What the plug-in printed while the game did something.</summary>
+    internal static string During(Action act)
+    {
+        int from = output.GetStringBuilder().Length;
+        act();
+        return output.ToString().Substring(from);
+    }
+
     /// <summary>Starts the example host as its own process in the folder and feeds it the script.</summary>
     internal static string Start(string dir, params string[] lines)
     {
