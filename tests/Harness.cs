@@ -25,9 +25,9 @@ static class Harness
             host = new Host();
             LoadLog = output.ToString();
         }
-        if (Tabs.Open) Run("key F1");
         foreach (var p in PhotonNetwork.PlayerListOthers) LevelBuilder.RemovePlayer(p.ActorNumber);
         Rules.RuleList.Clear();
+        Run(Tabs.Open ? "key F1" : "wait 0", "key F1", "click If / Then", "key F1");
         Rules.Enabled = Rules.DebugLog = true;
         Features.GodMode = Wanted.OrbitOn = Wanted.OrbitValuables = false;
         GUIUtility.systemCopyBuffer = Commands.Last = "";
