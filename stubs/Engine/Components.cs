@@ -132,16 +132,12 @@ namespace UnityEngine
 
     public class MeshRenderer : Renderer { }
 
-    public class Light : Behaviour
-    {
-        public float intensity = 1f;
-    }
+    public class Light : Behaviour { }
 
     public class ParticleSystem : Component
     {
         public bool isPlaying { get; private set; }
         public void Play() => isPlaying = true;
-        public void Stop() => isPlaying = false;
     }
 
     public class AudioClip : Object
@@ -160,12 +156,6 @@ namespace UnityEngine
             Array.Copy(values, 0, data, offsetSamples * channels, Math.Min(values.Length, data.Length - offsetSamples * channels));
             return true;
         }
-
-        public bool GetData(float[] values, int offsetSamples)
-        {
-            Array.Copy(data, offsetSamples * channels, values, 0, Math.Min(values.Length, data.Length - offsetSamples * channels));
-            return true;
-        }
     }
 
     public class AudioSource : Behaviour
@@ -173,12 +163,10 @@ namespace UnityEngine
         /// <summary>Stand-in only: every clip played, with the time it started.</summary>
         public static readonly List<(string Clip, float Time)> Played = new List<(string, float)>();
         public AudioClip clip;
-        public float volume = 1f, pitch = 1f, spatialBlend = 1f;
-        public bool isPlaying { get; private set; }
+        public float volume = 1f, spatialBlend = 1f;
 
         public void Play()
         {
-            isPlaying = true;
             Played.Add((clip != null ? clip.name : "", Time.unscaledTime));
         }
     }
@@ -232,8 +220,6 @@ namespace UnityEngine
             pixels = new Color[w * h];
         }
 
-        public Color[] GetPixels() => (Color[])pixels.Clone();
-
         /// <summary>Rows count from the bottom, as in the engine.</summary>
         public Color[] GetPixels(int x, int y, int blockWidth, int blockHeight)
         {
@@ -251,7 +237,6 @@ namespace UnityEngine
             Array.Copy(colors, pixels, colors.Length);
         }
 
-        public Color GetPixel(int x, int y) => pixels[Mathf.Clamp(y, 0, height - 1) * width + Mathf.Clamp(x, 0, width - 1)];
         public void Apply() { }
     }
 

@@ -42,7 +42,7 @@ namespace UnityEngine
     public class GUIStyleState
     {
         public Texture2D background;
-        public Color textColor = Color.black;
+        public Color textColor = new Color(0f, 0f, 0f);
         internal GUIStyleState Clone() => (GUIStyleState)MemberwiseClone();
     }
 

@@ -17,11 +17,9 @@ namespace UnityEngine
         /// <summary>One frame: time moves on, Start and Update run, every camera renders, then OnGUI.</summary>
         public static void Frame(float dt = 1f / 60f)
         {
-            Time.unscaledDeltaTime = dt;
             Time.deltaTime = dt * Time.timeScale;
             Time.unscaledTime += dt;
             Time.time += Time.deltaTime;
-            Time.frameCount++;
             foreach (var mb in Behaviours())
             {
                 if (!mb.isActiveAndEnabled || mb.destroyed) continue;
@@ -80,9 +78,8 @@ namespace UnityEngine
 
     public static class Time
     {
-        public static float time, unscaledTime, deltaTime, unscaledDeltaTime;
+        public static float time, unscaledTime, deltaTime;
         public static float timeScale = 1f, fixedDeltaTime = 0.02f;
-        public static int frameCount;
     }
 
     public static class Random
@@ -167,7 +164,6 @@ namespace UnityEngine.InputSystem.Controls
     {
         internal bool down;
         public Key keyCode { get; internal set; }
-        public bool isPressed => down;
         public bool wasPressedThisFrame => down;
     }
 }
