@@ -119,7 +119,9 @@ public class ActionTests
                 Harness.Run("wait 1");
                 var cam = Camera.main;
                 Assert.InRange(Quaternion.Angle(cam.renderedRotation, cam.transform.rotation), 90f, 100f);
+                Assert.Equal(Quaternion.identity, cam.transform.rotation);
                 Harness.Run("wait 4");
+                Assert.Equal(Quaternion.identity, cam.renderedRotation);
                 break;
             case 33: Assert.Equal((35f, "RepoMenuGagFx"), (CameraZoom.Instance.overrideZoom, CameraZoom.Instance.overrideOwner.name)); break;
             case 34:

@@ -77,18 +77,14 @@ public class ViewTests
     }
 
     [Fact]
-    public void TheRolledViewIsPutBackAfterEachFrameAndTheLightGetsItsOwnStateBack()
+    public void AFlashlightThatWasOffIsOffAgainAfterTheFlicker()
     {
         Harness.Fresh();
         var light = PlayerAvatar.instance.flashlightController.spotlight;
         light.enabled = false;
-        Rules.TestRule(Harness.Rule(27, 32, 36));
-        Harness.Run("wait 0.5");
-        Assert.NotEqual(Quaternion.identity, Camera.main.renderedRotation);
-        Assert.Equal(Quaternion.identity, Camera.main.transform.rotation);
+        Rules.TestRule(Harness.Rule(27, 36));
         Assert.Contains(true, Enumerable.Range(0, 15).Select(i => { Harness.Run("wait 0.02"); return light.enabled; }));
         Harness.Run("wait 10");
-        Assert.Equal(Quaternion.identity, Camera.main.renderedRotation);
         Assert.False(light.enabled);
     }
 }
