@@ -246,7 +246,19 @@ namespace UnityEngine
     {
         internal Transform parentT;
         internal List<Transform> children = new List<Transform>();
-        public Vector3 position;
+        Vector3 at;
+
+        /// <summary>Moving an object moves its children with it.</summary>
+        public Vector3 position
+        {
+            get => at;
+            set
+            {
+                var by = value - at;
+                at = value;
+                foreach (var child in children) child.position += by;
+            }
+        }
         public Quaternion rotation = Quaternion.identity;
         public Vector3 localScale = Vector3.one;
 
