@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
+using HarmonyLib;
 using Photon.Pun;
 
 namespace RepoMenu
@@ -9,22 +11,10 @@ namespace RepoMenu
     // that a game update renamed or removed gives null/false instead of an exception.
     internal static class Game
     {
-        private const BindingFlags Any = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
-
         /// <summary>False for null and for engine objects that were destroyed.</summary>
         internal static bool Alive(object o) => o is UnityEngine.Object u ? u != null : o != null;
 
-        private static MemberInfo Member(Type t, string name)
-        {
-            for (; t != null; t = t.BaseType)
-            {
-                var f = t.GetField(name, Any);
-                if (f != null) return f;
-                var p = t.GetProperty(name, Any);
-                if (p != null && p.GetIndexParameters().Length == 0) return p;
-            }
-            return null;
-        }
+        private static MemberInfo Member(Type t, string name) => (MemberInfo)AccessTools.Field(t, name) ?? AccessTools.Property(t, name);
 
         internal static object Get(object o, string name)
         {
@@ -68,25 +58,11 @@ namespace RepoMenu
             result = null;
             if (!Alive(o)) return false;
             args = args ?? new object[0];
-            for (var t = o.GetType(); t != null; t = t.BaseType)
-                foreach (var m in t.GetMethods(Any))
-                {
-                    if (m.Name != name || !Takes(m.GetParameters(), args)) continue;
-                    try { result = m.Invoke(m.IsStatic ? null : o, args); return true; }
-                    catch { return false; }
-                }
-            return false;
-        }
-
-        private static bool Takes(ParameterInfo[] ps, object[] args)
-        {
-            if (ps.Length != args.Length) return false;
-            for (int i = 0; i < ps.Length; i++)
-            {
-                var pt = ps[i].ParameterType;
-                if (args[i] == null ? pt.IsValueType : !pt.IsInstanceOfType(args[i])) return false;
-            }
-            return true;
+            if (args.Contains(null)) return false;
+            var m = AccessTools.Method(o.GetType(), name, args.Select(a => a.GetType()).ToArray());
+            if (m == null) return false;
+            try { result = m.Invoke(m.IsStatic ? null : o, args); return true; }
+            catch { return false; }
         }
 
         internal static PlayerAvatar LocalAvatar => PlayerAvatar.instance;

@@ -42,8 +42,6 @@ namespace UnityEngine
     public struct RaycastHit
     {
         public float distance;
-        public Vector3 point;
-        public Collider collider;
     }
 
     public class Collider : Component
@@ -78,7 +76,7 @@ namespace UnityEngine
                 float near = Math.Max(n1, Math.Max(n2, n3)), far = Math.Min(f1, Math.Min(f2, f3));
                 if (near > far || far < 0f || near > maxDistance || near < 0f || near >= best) continue;
                 best = near;
-                hitInfo = new RaycastHit { distance = near, point = origin + dir * near, collider = box };
+                hitInfo = new RaycastHit { distance = near };
             }
             return best < float.MaxValue;
         }
@@ -96,7 +94,7 @@ namespace UnityEngine
         }
     }
 
-    public enum ForceMode { Force, Acceleration, Impulse, VelocityChange }
+    public enum ForceMode { Force, Impulse }
 
     public class Rigidbody : Component
     {
@@ -107,21 +105,12 @@ namespace UnityEngine
 
         public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force)
         {
-            if (isKinematic) return;
-            float dt = Time.fixedDeltaTime;
-            switch (mode)
-            {
-                case ForceMode.Impulse: linearVelocity += force / mass; break;
-                case ForceMode.VelocityChange: linearVelocity += force; break;
-                case ForceMode.Acceleration: linearVelocity += force * dt; break;
-                default: linearVelocity += force * dt / mass; break;
-            }
+            if (!isKinematic) linearVelocity += (mode == ForceMode.Impulse ? force : force * Time.fixedDeltaTime) / mass;
         }
 
         public void AddTorque(Vector3 torque, ForceMode mode = ForceMode.Force)
         {
-            if (isKinematic) return;
-            angularVelocity += mode == ForceMode.Impulse || mode == ForceMode.VelocityChange ? torque / mass : torque * Time.fixedDeltaTime / mass;
+            if (!isKinematic) angularVelocity += (mode == ForceMode.Impulse ? torque : torque * Time.fixedDeltaTime) / mass;
         }
     }
 

@@ -33,7 +33,6 @@ namespace UnityEngine
     {
         public string text = "";
         public Texture image;
-        public GUIContent() { }
         public GUIContent(string text) { this.text = text ?? ""; }
         public GUIContent(string text, Texture image) { this.text = text ?? ""; this.image = image; }
         public static GUIContent none => new GUIContent("");

@@ -19,8 +19,6 @@ public class GameDirector : MonoBehaviour
     public List<PlayerAvatar> PlayerList = new List<PlayerAvatar>();
     void Awake() => instance = this;
 
-    void Update() { if (currentState == gameState.Start) gameStateStart(); }
-
     /// <summary>A level that has started moves on to its main part.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void gameStateStart()

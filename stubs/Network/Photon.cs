@@ -21,7 +21,6 @@ namespace ExitGames.Client.Photon
     {
         public bool Reliability;
         public static readonly SendOptions SendReliable = new SendOptions { Reliability = true };
-        public static readonly SendOptions SendUnreliable = new SendOptions { Reliability = false };
     }
 }
 
@@ -97,7 +96,6 @@ namespace Photon.Pun
         public static LoadBalancingClient NetworkingClient { get; } = new LoadBalancingClient();
         public static bool InRoom => room.Count > 0;
         public static bool IsMasterClient => InRoom && MasterClient == LocalPlayer;
-        public static Player[] PlayerList => room.Values.ToArray();
         public static Player[] PlayerListOthers => room.Values.Where(p => p != LocalPlayer).ToArray();
 
         public static bool RaiseEvent(byte eventCode, object eventContent, RaiseEventOptions options, SendOptions sendOptions)
