@@ -129,7 +129,7 @@ public class Host
             return new Vector3(p[0], p[1], p[2]);
         }
         if (t == typeof(Player)) return PhotonNetwork.GetPlayer(int.Parse(word));
-        if (t == typeof(PhotonMessageInfo)) return new PhotonMessageInfo(PhotonNetwork.GetPlayer(int.Parse(word)), 0, null);
+        if (t == typeof(PhotonMessageInfo)) return new PhotonMessageInfo { Sender = PhotonNetwork.GetPlayer(int.Parse(word)) };
         if (typeof(UnityEngine.Object).IsAssignableFrom(t)) return Live(t, word);
         return System.Convert.ChangeType(word, t, Inv);
     }

@@ -37,18 +37,14 @@ namespace UnityEngine
         }
     }
 
-    public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
+    public enum QueryTriggerInteraction { Ignore }
 
     public struct RaycastHit
     {
         public float distance;
     }
 
-    public class Collider : Component
-    {
-        public bool enabled = true;
-        public bool isTrigger;
-    }
+    public class Collider : Component { }
 
     /// <summary>An axis-aligned box around the object's position.</summary>
     public class BoxCollider : Collider
@@ -67,7 +63,6 @@ namespace UnityEngine
             float best = float.MaxValue;
             foreach (var box in Object.FindObjectsOfType<BoxCollider>())
             {
-                if (!box.enabled || (box.isTrigger && query == QueryTriggerInteraction.Ignore)) continue;
                 var c = box.transform.position + box.center;
                 var half = box.size / 2f + Vector3.one * radius;
                 if (!Slab(origin.x, dir.x, c.x - half.x, c.x + half.x, out var n1, out var f1)
@@ -94,24 +89,17 @@ namespace UnityEngine
         }
     }
 
-    public enum ForceMode { Force, Impulse }
+    public enum ForceMode { Impulse }
 
     public class Rigidbody : Component
     {
         public bool isKinematic;
         public bool useGravity = true;
-        public float mass = 1f;
         public Vector3 linearVelocity, angularVelocity;
 
-        public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force)
-        {
-            if (!isKinematic) linearVelocity += (mode == ForceMode.Impulse ? force : force * Time.fixedDeltaTime) / mass;
-        }
-
-        public void AddTorque(Vector3 torque, ForceMode mode = ForceMode.Force)
-        {
-            if (!isKinematic) angularVelocity += (mode == ForceMode.Impulse ? torque : torque * Time.fixedDeltaTime) / mass;
-        }
+        /// <summary>An impulse on a body of unit mass changes its velocity by that much.</summary>
+        public void AddForce(Vector3 force, ForceMode mode) { if (!isKinematic) linearVelocity += force; }
+        public void AddTorque(Vector3 torque, ForceMode mode) { if (!isKinematic) angularVelocity += torque; }
     }
 
     public class Renderer : Component
@@ -181,23 +169,22 @@ namespace UnityEngine
         public virtual int height { get; protected set; }
     }
 
-    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
-    public enum FilterMode { Point, Bilinear, Trilinear }
-    public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
+    public enum TextureFormat { RGBA32 = 4 }
+    public enum FilterMode { Point }
+    public enum TextureWrapMode { Repeat, Clamp }
 
     public class Texture2D : Texture
     {
         Color[] pixels;
         static Texture2D white;
 
-        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, false) { }
         public Texture2D(int width, int height, TextureFormat format, bool mipChain) => Resize(width, height);
 
         public static Texture2D whiteTexture
         {
             get
             {
-                if (white == null) { white = new Texture2D(4, 4); white.SetPixels(Enumerable.Repeat(Color.white, 16).ToArray()); }
+                if (white == null) { white = new Texture2D(4, 4, TextureFormat.RGBA32, false); white.SetPixels(Enumerable.Repeat(Color.white, 16).ToArray()); }
                 return white;
             }
         }
@@ -249,12 +236,11 @@ namespace UnityEngine
         public int advance;
     }
 
-    public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
+    public enum FontStyle { Normal }
 
     /// <summary>A font file; the stand-in has no rasterizer, so it gives no glyphs.</summary>
     public class Font : Object
     {
-        public Font() { }
         public Font(string name) { this.name = name; }
         public void RequestCharactersInTexture(string characters, int size) { }
         public bool GetCharacterInfo(char ch, out CharacterInfo info, int size)

@@ -23,11 +23,10 @@ namespace UnityEngine
         public void Use() => type = EventType.Used;
     }
 
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
-    public enum ImagePosition { ImageLeft, ImageAbove, ImageOnly, TextOnly }
-    public enum TextClipping { Overflow, Clip }
-    public enum ScaleMode { StretchToFill, ScaleAndCrop, ScaleToFit }
-    public enum FocusType { Passive = 2, Keyboard = 1 }
+    public enum TextAnchor { MiddleLeft, MiddleCenter, MiddleRight }
+    public enum ImagePosition { ImageLeft }
+    public enum TextClipping { Overflow }
+    public enum ScaleMode { StretchToFill }
 
     public class GUIContent
     {
@@ -58,7 +57,6 @@ namespace UnityEngine
         public ImagePosition imagePosition;
         public TextClipping clipping;
         public float fixedWidth, fixedHeight;
-        public bool stretchWidth = true;
 
         public GUIStyle() { }
         public GUIStyle(GUIStyle other)
@@ -136,8 +134,9 @@ namespace UnityEngine
     {
         static int ids;
         public static string systemCopyBuffer { get; set; } = "";
-        public static int hotControl, keyboardControl;
-        public static int GetControlID(FocusType focus) => ++ids;
+        public static int hotControl;
+        internal static int keyboardControl;
+        internal static int GetControlID() => ++ids;
         internal static void ResetIds() => ids = 0;
     }
 
@@ -161,7 +160,7 @@ namespace UnityEngine
 
         public static bool Button(Rect position, GUIContent content, GUIStyle style)
         {
-            int id = GUIUtility.GetControlID(FocusType.Passive);
+            int id = GUIUtility.GetControlID();
             var e = Event.current;
             switch (e.type)
             {
@@ -203,7 +202,7 @@ namespace UnityEngine
         {
             var size = style.CalcSize(content);
             // Wrapped text can narrow to a short line, so it asks only for that much width.
-            var entry = new GUIPasses.Entry { minW = style.wordWrap ? Math.Min(size.x, 80f) : size.x, minH = size.y, style = style, content = content, expandW = style.stretchWidth };
+            var entry = new GUIPasses.Entry { minW = style.wordWrap ? Math.Min(size.x, 80f) : size.x, minH = size.y, style = style, content = content, expandW = true };
             if (style.fixedWidth > 0f) entry.fixedW = style.fixedWidth;
             if (style.fixedHeight > 0f) entry.fixedH = style.fixedHeight;
             return last = GUIPasses.Next(entry, options);
@@ -230,7 +229,7 @@ namespace UnityEngine
         public static float HorizontalSlider(float value, float leftValue, float rightValue, params GUILayoutOption[] options)
         {
             var r = GUILayoutUtility.GetRect(GUIContent.none, GUI.skin.horizontalSlider, options);
-            int id = GUIUtility.GetControlID(FocusType.Passive);
+            int id = GUIUtility.GetControlID();
             var e = Event.current;
             if (e.type == EventType.MouseDown && GUI.enabled && GUIPasses.Hit(r))
             {
@@ -252,7 +251,7 @@ namespace UnityEngine
         {
             var content = new GUIContent(text);
             var r = GUILayoutUtility.GetRect(content, GUI.skin.textField, options);
-            int id = GUIUtility.GetControlID(FocusType.Keyboard);
+            int id = GUIUtility.GetControlID();
             var e = Event.current;
             if (e.type == EventType.MouseDown && GUI.enabled && GUIPasses.Hit(r)) { GUIUtility.keyboardControl = id; e.Use(); }
             else if (e.type == EventType.KeyDown && GUIUtility.keyboardControl == id && e.typed != null)

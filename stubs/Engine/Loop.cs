@@ -79,7 +79,7 @@ namespace UnityEngine
     public static class Time
     {
         public static float time, unscaledTime, deltaTime;
-        public static float timeScale = 1f, fixedDeltaTime = 0.02f;
+        public static float timeScale = 1f;
     }
 
     public static class Random
@@ -91,7 +91,7 @@ namespace UnityEngine
         public static float Range(float min, float max) => min + (float)rng.NextDouble() * (max - min);
     }
 
-    public enum CursorLockMode { None, Locked, Confined }
+    public enum CursorLockMode { None, Locked }
 
     public static class Cursor
     {
@@ -129,15 +129,7 @@ namespace UnityEngine.SceneManagement
 
 namespace UnityEngine.InputSystem
 {
-    public enum Key
-    {
-        None, Space, Enter, Tab, Backquote, Quote, Semicolon, Comma, Period, Slash, Backslash, LeftBracket, RightBracket, Minus, Equals,
-        A, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z,
-        Digit1, Digit2, Digit3, Digit4, Digit5, Digit6, Digit7, Digit8, Digit9, Digit0,
-        LeftShift, RightShift, LeftAlt, RightAlt, LeftCtrl, RightCtrl, Escape, LeftArrow, RightArrow, UpArrow, DownArrow,
-        Backspace, PageDown, PageUp, Home, End, Insert, Delete,
-        F1, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12
-    }
+    public enum Key { F1 }
 
     public class Keyboard
     {
@@ -148,7 +140,7 @@ namespace UnityEngine.InputSystem
         {
             get
             {
-                if (!keys.TryGetValue(key, out var k)) keys[key] = k = new Controls.KeyControl { keyCode = key };
+                if (!keys.TryGetValue(key, out var k)) keys[key] = k = new Controls.KeyControl();
                 return k;
             }
         }
@@ -163,7 +155,6 @@ namespace UnityEngine.InputSystem.Controls
     public class KeyControl
     {
         internal bool down;
-        public Key keyCode { get; internal set; }
         public bool wasPressedThisFrame => down;
     }
 }

@@ -8,7 +8,7 @@ using System.Reflection;
 namespace UnityEngine
 {
     [Flags]
-    public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
+    public enum HideFlags { None = 0, HideAndDontSave = 61 }
 
     public class Object
     {
@@ -102,11 +102,7 @@ namespace UnityEngine
         }
 
         /// <summary>Stand-in only: a prefab asset, outside the scene until it is instantiated.</summary>
-        public static GameObject Prefab(string name)
-        {
-            var go = new GameObject(name) { asset = true };
-            return go;
-        }
+        public static GameObject Prefab(string name) => new GameObject(name) { asset = true };
 
         internal override bool InScene => !destroyed && !transform.root.gameObject.asset;
         public bool activeInHierarchy => active && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
@@ -257,7 +253,6 @@ namespace UnityEngine
             }
         }
         public Quaternion rotation = Quaternion.identity;
-        public Vector3 localScale = Vector3.one;
 
         public Transform parent { get => parentT; set => SetParent(value); }
         public Transform root => parentT == null ? this : parentT.root;

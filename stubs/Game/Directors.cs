@@ -11,7 +11,7 @@ using UnityEngine;
 
 public class GameDirector : MonoBehaviour
 {
-    public enum gameState { Load, Start, Main, Outro, End }
+    public enum gameState { Load, Start, Main, Outro }
 
     public static GameDirector instance;
     public gameState currentState = gameState.Load;

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
-public enum EnemyState { Idle, Roam, Investigate, ChaseBegin, Chase, Stunned, Despawn }
+public enum EnemyState { Idle, Investigate, ChaseBegin, Stunned }
 
 public class Enemy : MonoBehaviour
 {

@@ -35,10 +35,9 @@ namespace Photon.Realtime
         public bool IsLocal => PhotonNetwork.LocalPlayer == this;
         public bool IsMasterClient => PhotonNetwork.MasterClient == this;
         public Player(int actorNumber, string nickName) { ActorNumber = actorNumber; NickName = nickName; }
-        public override string ToString() => "#" + ActorNumber + " '" + NickName + "'";
     }
 
-    public enum ReceiverGroup { Others, All, MasterClient }
+    public enum ReceiverGroup { Others }
 
     public class RaiseEventOptions
     {
@@ -54,13 +53,11 @@ namespace Photon.Realtime
 
 namespace Photon.Pun
 {
-    public enum RpcTarget { All, Others, MasterClient, AllBuffered, OthersBuffered, AllViaServer, AllBufferedViaServer }
+    public enum RpcTarget { Others }
 
     public struct PhotonMessageInfo
     {
         public Player Sender;
-        public PhotonView photonView;
-        public PhotonMessageInfo(Player player, int timestamp, PhotonView view) { Sender = player; photonView = view; }
     }
 
     public class PhotonView : MonoBehaviour
