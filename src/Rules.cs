@@ -171,7 +171,8 @@ namespace RepoMenu
             // every-X-seconds rules
             foreach (var r in RuleList)
             {
-                if (r == null || !r.Enabled || !Listens(r, 29)) continue;
+                if (r == null || !Listens(r, 29)) continue;
+                if (!r.Enabled) { r.NextTimer = 0f; continue; }
                 if (r.NextTimer <= 0f || r.NextTimer > now + r.TimerSeconds)
                 {
                     r.NextTimer = now + r.TimerSeconds;   // freshly loaded/enabled/shortened: first run in full

@@ -9,16 +9,13 @@ namespace RepoMenu
         internal static bool OrbitOn;
         internal static bool OrbitValuables;
 
-        /// <summary>Every player tumbles and is pushed along the direction.</summary>
+        /// <summary>The local player tumbles and is pushed along the direction (each machine launches its own).</summary>
         internal static void TumbleRocket(Vector3 direction, float force)
         {
-            foreach (var p in Game.Players)
-            {
-                var tumble = Game.Get(p, "tumble");
-                if (tumble == null) continue;
-                Game.Call(tumble, "TumbleRequest", true, true);
-                Game.Call(tumble, "TumbleForce", direction.normalized * force);
-            }
+            var tumble = Game.Get(Game.LocalAvatar, "tumble");
+            if (tumble == null) return;
+            Game.Call(tumble, "TumbleRequest", true, true);
+            Game.Call(tumble, "TumbleForce", direction.normalized * force);
         }
 
         /// <summary>No enemy sees a player for the given time.</summary>

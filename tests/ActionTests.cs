@@ -25,6 +25,7 @@ public class ActionTests
         var renderers = me.playerAvatarVisuals.animBotRoot.GetComponentsInChildren<Renderer>(true);
         var duck = Object.FindObjectsOfType<PhysGrabObject>().First(p => p.name.Contains("Duck"));
         int played = AudioSource.Played.Count, shakes = SemiFunc.shakeCount, rpcs = PhotonView.Rpcs.Count;
+        var peer = action == 3 ? LevelBuilder.AddPlayer(2) : null;
         if (action == 22) duck.GrabStarted(PhysGrabber.instance);
         if (action == 34) InputManager.instance.mouseX = 1f;
         if (action == 35) InputManager.instance.movementX = InputManager.instance.mouseY = 1f;
@@ -41,7 +42,7 @@ public class ActionTests
                 Assert.Equal(0, health.health);
                 Assert.True(Object.FindObjectOfType<ParticlePrefabExplosion>().particleFire.isPlaying);
                 break;
-            case 3: Assert.True(me.tumble.isTumbling && me.tumble.rb.linearVelocity.y == 70f); break;
+            case 3: Assert.True(me.tumble.isTumbling && me.tumble.rb.linearVelocity.y == 70f && !peer.tumble.isTumbling); break;
             case 4: case 46: Assert.Equal(2.5f, ctrl.speedMultiplier); break;
             case 5: Assert.All(enemies, e => Assert.True(e.Frozen)); break;
             case 6: case 44: Assert.Equal(100, health.health); break;

@@ -261,6 +261,11 @@ public class TriggerTests
         Expect(rules, "wait 1.9");
         Expect(rules, "wait 0.2", 29);
         rules[29].Enabled = false;
+        Expect(rules, "wait 3");
+        rules[29].Enabled = true;
+        Expect(rules, "wait 1.9");
+        Expect(rules, "wait 0.2", 29);
+        rules[29].Enabled = false;
         rules.Remove(29);
         Expect(rules, new[] { "set RoundDirector currentHaul 2000", "wait 0.1" }, 30);
         Expect(rules, new[] { "set RoundDirector currentHaul 2500", "wait 0.1" });
