@@ -114,6 +114,17 @@ public class TriggerTests
     }
 
     [Fact]
+    public void AChaseNamesThePlayerNearestTheEnemyAtItsStart()
+    {
+        Harness.Fresh();
+        Harness.Rule(23, 43);
+        Harness.Run("join 2", "set PlayerAvatar[Player2] transform.position 10,0,9");
+        Assert.Contains("(target actor 2)", Harness.Run("set Enemy[Crawler] CurrentState ChaseBegin", "wait 0.1"));
+        Harness.Run("set Enemy[Crawler] CurrentState Idle", "set PlayerAvatar[Player2] transform.position 0,0,0", "set PlayerAvatar[you] transform.position 10,0,9", "wait 1.5");
+        Assert.Contains("(target actor 1)", Harness.Run("set Enemy[Crawler] CurrentState ChaseBegin", "wait 0.1"));
+    }
+
+    [Fact]
     public void HostOnlyTriggersStayQuietOnAPeer()
     {
         Harness.Fresh();

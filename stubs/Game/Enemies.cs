@@ -148,7 +148,7 @@ public class EnemyStateStunned : MonoBehaviour
     }
 }
 
-/// <summary>Follows the enemy's state; on starting it targets the nearest player the enemy sees.</summary>
+/// <summary>Follows the enemy's state; until it starts, it targets the nearest player the enemy sees.</summary>
 public class EnemyStateChaseBegin : MonoBehaviour
 {
     public Enemy Enemy;
@@ -160,7 +160,7 @@ public class EnemyStateChaseBegin : MonoBehaviour
     {
         if (Enemy == null) return;
         bool inState = Enemy.CurrentState == EnemyState.ChaseBegin;
-        if (inState && !Active && TargetPlayer == null) TargetPlayer = NearestSeen();
+        if (!inState) TargetPlayer = NearestSeen();
         Active = inState;
     }
 
