@@ -43,6 +43,7 @@ public class Host
                 case "wait": EngineHost.Run(float.Parse(rest, Inv)); break;
                 case "click": Click(rest); break;
                 case "at": EngineHost.Click(new Vector2(float.Parse(words[0], Inv), float.Parse(words[1], Inv))); Frames(); break;
+                case "scroll": EngineHost.Scroll(new Vector2(float.Parse(words[0], Inv), float.Parse(words[1], Inv)), float.Parse(words[2], Inv)); Frames(); break;
                 case "type": EngineHost.Type(rest); Frames(); break;
                 case "show": foreach (var d in GUIPasses.Drawn) Console.WriteLine("  " + d); break;
                 case "clip":

@@ -84,6 +84,10 @@ public class RuleBuilderTests
         Assert.Equal(1f, r.Conditions[0].Value);
         Harness.Slide("wait (s)", 0.5f, 2);
         Assert.Equal(30f, r.Steps[1].Delay);
+        Harness.Run("click Triggering player health is below (%)   [v]");
+        var list = GUIPasses.Drawn.First(d => d.Text == "Enemies alive: at least").Rect;
+        Harness.Run(FormattableString.Invariant($"scroll {list.center.x} {list.center.y} 30"), "click I am NOT the host");
+        Assert.Equal(10, r.Conditions[0].Kind);
 
         Harness.Run("click \"x\"");
         Assert.Empty(r.OrTriggers);

@@ -10,13 +10,13 @@ using System.Linq;
 
 namespace UnityEngine
 {
-    public enum EventType { MouseDown = 0, MouseUp = 1, KeyDown = 4, Repaint = 7, Layout = 8, Used = 12 }
+    public enum EventType { MouseDown = 0, MouseUp = 1, KeyDown = 4, ScrollWheel = 6, Repaint = 7, Layout = 8, Used = 12 }
 
     public class Event
     {
         public static Event current = new Event { type = EventType.Layout };
         public EventType type;
-        public Vector2 mousePosition;
+        public Vector2 mousePosition, delta;
         public int button;
         /// <summary>Stand-in only: text that the host types into the focused field.</summary>
         internal string typed;
@@ -272,10 +272,18 @@ namespace UnityEngine
         public static void BeginVertical(GUIStyle style, params GUILayoutOption[] options) => GUIPasses.Begin(false, style, options, false);
         public static void EndVertical() => GUIPasses.End();
 
-        /// <summary>Content past the view's height is clipped: neither drawn nor clickable.</summary>
+        /// <summary>Content past the view's height is clipped: neither drawn nor clickable. The wheel over
+        /// the view scrolls it 20 pixels a line, within its content.</summary>
         public static Vector2 BeginScrollView(Vector2 scrollPosition, params GUILayoutOption[] options)
         {
-            GUIPasses.Begin(false, GUIStyle.none, options, true).scroll = scrollPosition;
+            var g = GUIPasses.Begin(false, GUIStyle.none, options, true);
+            var e = Event.current;
+            if (e.type == EventType.ScrollWheel && GUIPasses.Hit(g.rect))
+            {
+                scrollPosition.y = Mathf.Clamp(scrollPosition.y + e.delta.y * 20f, 0f, Math.Max(0f, g.minH - g.rect.height));
+                e.Use();
+            }
+            g.scroll = scrollPosition;
             return scrollPosition;
         }
         public static void EndScrollView() => GUIPasses.End();
@@ -329,7 +337,7 @@ namespace UnityEngine
         {
             foreach (var e in input)
             {
-                if (e.type == EventType.MouseDown || e.type == EventType.MouseUp) mouse = e.mousePosition;
+                if (e.type != EventType.KeyDown) mouse = e.mousePosition;
                 Pass(onGui, new Event { type = EventType.Layout, mousePosition = mouse });
                 Pass(onGui, e);
             }

@@ -49,6 +49,9 @@ namespace UnityEngine
             input.Add(new Event { type = EventType.MouseUp, mousePosition = point, button = 0 });
         }
 
+        /// <summary>Turns the mouse wheel over the point by the lines (positive scrolls down).</summary>
+        public static void Scroll(Vector2 point, float lines) => input.Add(new Event { type = EventType.ScrollWheel, mousePosition = point, delta = new Vector2(0f, lines) });
+
         /// <summary>Puts the text into the focused text field in the next frame.</summary>
         public static void Type(string text) => input.Add(new Event { type = EventType.KeyDown, typed = text });
 
