@@ -129,6 +129,7 @@ public class Host
             var p = word.Trim('(', ')').Split(',').Select(s => float.Parse(s, Inv)).ToArray();
             return new Vector3(p[0], p[1], p[2]);
         }
+        if (t == typeof(Type)) return FindType(word);
         if (t == typeof(Player)) return PhotonNetwork.GetPlayer(int.Parse(word));
         if (t == typeof(PhotonMessageInfo)) return new PhotonMessageInfo { Sender = PhotonNetwork.GetPlayer(int.Parse(word)) };
         if (typeof(UnityEngine.Object).IsAssignableFrom(t)) return Live(t, word);
@@ -190,6 +191,7 @@ public class Host
     {
         null => "null",
         float f => f.ToString("0.###", Inv),
+        System.Runtime.CompilerServices.ITuple t => "(" + string.Join(", ", Enumerable.Range(0, t.Length).Select(i => Text(t[i]))) + ")",
         IEnumerable e when !(v is string) => "[" + string.Join(", ", e.Cast<object>().Select(Text)) + "]",
         _ => System.Convert.ToString(v, Inv),
     };
