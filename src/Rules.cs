@@ -516,7 +516,8 @@ namespace RepoMenu
                         {
                             var dir = Game.EnemyDir;
                             if (dir != null && dir.enemiesSpawned != null)
-                                foreach (var pe in dir.enemiesSpawned)
+                                // A copy, because a rule fired by a death may spawn an enemy into the list.
+                                foreach (var pe in dir.enemiesSpawned.ToArray())
                                 {
                                     if (pe == null) continue;
                                     var en = Game.Get(pe, "Enemy");
@@ -719,7 +720,7 @@ namespace RepoMenu
                         {
                             var dir = Game.EnemyDir;
                             if (dir != null && dir.enemiesSpawned != null)
-                                foreach (var pe in dir.enemiesSpawned)
+                                foreach (var pe in dir.enemiesSpawned.ToArray())
                                 {
                                     var en = pe != null ? Game.Get(pe, "Enemy") as Enemy : null;
                                     var stun = en != null ? Game.Get(en, "StateStunned") as EnemyStateStunned : null;
@@ -845,7 +846,7 @@ namespace RepoMenu
             Vector3 target = pos + Vector3.forward * 10f;
             foreach (var pe in dir.enemiesSpawned)
             {
-                if (pe == null) continue;
+                if (pe == null || Game.Get(pe, "Spawned") is bool sp && !sp) continue;
                 var en = Game.Get(pe, "Enemy");
                 Transform t = Game.Get(en, "CenterTransform") as Transform;
                 Vector3 p = t != null ? t.position : pe.transform.position;
@@ -1500,9 +1501,9 @@ namespace RepoMenu
             {
                 string json = JsonConvert.SerializeObject(r);
                 GUIUtility.systemCopyBuffer = SharePrefix + Convert.ToBase64String(Encoding.UTF8.GetBytes(json));
-                Commands.Last = "Share code for \"" + r.Name + "\" copied - paste it to a friend.";
+                Commands.Last = "Share code for rule \"" + r.Name + "\" copied - paste it to a friend.";
             }
-            catch (Exception e) { Commands.Last = "Copy failed: " + e.Message; }
+            catch (Exception e) { Commands.Last = "Copying the rule code failed: " + e.Message; }
         }
 
         internal static void ImportFromClipboard()
@@ -1606,7 +1607,7 @@ namespace RepoMenu
         {
             Tabs.Section("Rule Builder");
             UnityEngine.GUILayout.Label("IF something happens, THEN do things. Rules save automatically and run on their own, and every rule that matches fires (each with its own cooldown).", Theme.Small);
-            Enabled = Theme.Switch(Enabled, "Rules engine ON");
+            if (Theme.Switch(Enabled, "Rules engine ON") != Enabled) { Enabled = !Enabled; MarkDirty(); }
             DebugLog = Theme.Switch(DebugLog, "Log rule activity to the BepInEx console");
             if (!Game.InGame) UnityEngine.GUILayout.Label("Not in a level right now - rules only fire during a run.", Theme.Small);
 

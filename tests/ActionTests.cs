@@ -29,6 +29,8 @@ public class ActionTests
         if (action == 22) duck.GrabStarted(PhysGrabber.instance);
         if (action == 34) InputManager.instance.mouseX = 1f;
         if (action == 35) InputManager.instance.movementX = InputManager.instance.mouseY = 1f;
+        if (action == 11 || action == 42) Harness.Rule(action == 11 ? 4 : 18, 28);   // each death or stun spawns an enemy
+        if (action == 18) enemies[0].Health.Hurt(200, Vector3.zero);   // the nearest enemy is dead
         Assert.All(enemies, e => Assert.True(e.Vision.CanSee(me)));
 
         Rules.TestRule(Harness.Rule(27, action));
@@ -72,8 +74,8 @@ public class ActionTests
             case 16: Assert.All(Object.FindObjectsOfType<ExtractionPoint>(), p => Assert.True(p.unlocked)); break;
             case 17: Assert.True(ctrl.rb.linearVelocity.y > 0f && ctrl.rb.linearVelocity.z > 0f); break;
             case 18:
-                var nearest = enemies.OrderBy(e => Vector3.Distance(e.CenterTransform.position, ctrl.transform.position)).First();
-                Assert.True(Vector3.Dot(ctrl.rb.linearVelocity, nearest.CenterTransform.position - ctrl.transform.position) > 0f);
+                var nearest = enemies.Where(e => e.EnemyParent.Spawned).OrderBy(e => Vector3.Distance(e.CenterTransform.position, ctrl.transform.position)).First();
+                Assert.True(Vector3.Dot(ctrl.rb.linearVelocity.normalized, (nearest.CenterTransform.position - ctrl.transform.position).normalized) > 0.9f);
                 break;
             case 19:
                 Assert.All(valuables, v => Assert.Equal(30f, Vector3.Dot(v.physGrabObject.rb.linearVelocity, (me.transform.position + Vector3.up - v.transform.position).normalized), 3));

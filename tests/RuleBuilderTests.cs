@@ -66,9 +66,11 @@ public class RuleBuilderTests
         Harness.Run("click Edit 2");
         Assert.True(Rules.RuleList[1].Expanded);
 
-        Harness.Run("click Rules engine ON", "click Log rule activity");
+        Harness.Run("wait 1.6", "click Rules engine ON", "click Log rule activity");
         Assert.False(Rules.Enabled);
         Assert.False(Rules.DebugLog);
+        Harness.Run("wait 1.6");
+        Assert.Contains("\"Enabled\": false", File.ReadAllText(RulesFile));
     }
 
     [Fact]
@@ -115,6 +117,7 @@ public class RuleBuilderTests
         Harness.Fresh();
         Harness.Run("key F1", "click Medic", "click Share");
         Assert.StartsWith("REPOMENU1:", GUIUtility.systemCopyBuffer);
+        Assert.True(Harness.Shows("Share code for rule \"Medic\" copied"));
         Harness.Run("click Import from clipboard");
         Assert.Equal(new[] { "Medic", "Medic" }, Names);
         Assert.Equal(30f, Rules.RuleList[1].Conditions[0].Value);
