@@ -39,10 +39,11 @@ namespace RepoMenu
                 lastScene = scene;
                 cache.Clear();
             }
-            // Walking backwards keeps RemoveAt from skipping entries.
-            for (int i = pending.Count - 1; i >= 0; i--)
+            // Walking forwards, and stepping on only past an entry that stays, runs the commands due
+            // together in the order they were queued without RemoveAt skipping entries.
+            for (int i = 0; i < pending.Count;)
             {
-                if (Time.unscaledTime < pending[i].time) continue;
+                if (Time.unscaledTime < pending[i].time) { i++; continue; }
                 string cmd = pending[i].command;
                 // Entries are removed before running, so a failed command is not retried and its
                 // outcome only shows in Last.

@@ -39,6 +39,10 @@ public class CommandTests
             Assert.Equal(40, health.health);
             Harness.Run("wait 0.5");
             Assert.Equal((0, "/heal: sent", 100), (Commands.PendingCount, Commands.Last, health.health));
+            Commands.RunLater("hurt", 0.5f);
+            Commands.RunLater("heal", 0.5f);
+            Harness.Run("wait 0.6");
+            Assert.Equal(("/heal: sent", 100), (Commands.Last, health.health));   // due together, run in queued order
         }
         finally { Time.timeScale = 1f; }
     }
