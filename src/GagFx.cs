@@ -17,8 +17,9 @@ namespace RepoMenu
         static float invertUntil, driftUntil, spinUntil, shakeUntil, flickerUntil, blackoutUntil, heartbeatUntil;
         static float driftBias;
 
-        // Saved flashlight state
+        // Saved flashlight state, and the light it was saved from
         static bool lightSaved, lightWasOn;
+        static Light savedLight;
 
         // ---------- Init / lifecycle ----------
         internal static void Init()
@@ -167,9 +168,9 @@ namespace RepoMenu
                 var light = flash != null ? flash.spotlight : null;
                 if (light != null)
                 {
-                    // The original state is saved only once, at the start of a run. Otherwise
-                    // flicker toggling would overwrite it.
-                    if (!lightSaved) { lightWasOn = light.enabled; lightSaved = true; }
+                    // The original state is saved only once per light, at the start of a run.
+                    // Otherwise flicker toggling would overwrite it.
+                    if (!lightSaved || light != savedLight) { lightWasOn = light.enabled; savedLight = light; lightSaved = true; }
                     // Blackout wins over flicker. Flicker uses a 0.22s period, lit for the first
                     // 0.11s, so about 4.5 blinks per second.
                     bool on = !blackout && (flicker
@@ -193,7 +194,7 @@ namespace RepoMenu
             var avatar = Game.LocalAvatar;
             var flash = avatar != null ? avatar.flashlightController : null;
             var light = flash != null ? flash.spotlight : null;
-            if (light != null) light.enabled = lightWasOn;
+            if (light != null && light == savedLight) light.enabled = lightWasOn;
             lightSaved = false;
         }
 

@@ -86,5 +86,12 @@ public class ViewTests
         Assert.Contains(true, Enumerable.Range(0, 15).Select(i => { Harness.Run("wait 0.02"); return light.enabled; }));
         Harness.Run("wait 10");
         Assert.False(light.enabled);
+
+        Rules.TestRule(Rules.RuleList[0]);
+        Harness.Run("wait 1");
+        LevelBuilder.Build();   // a new level, whose light is on, during the flicker
+        var next = PlayerAvatar.instance.flashlightController.spotlight;
+        Harness.Run("wait 10");
+        Assert.True(next.enabled);
     }
 }
