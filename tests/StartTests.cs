@@ -46,7 +46,7 @@ public class StartTests
         Assert.Contains("SillyTheme = true", File.ReadAllText(Path.Combine(dir, "BepInEx", "config", "RepoMenu.cfg")));
 
         var second = Harness.Start(dir, "key F1", "click Camera", "click Third-person", "show");
-        Assert.Contains("[texture 224x384]", second);   // buttons painted with the circus capsules
+        Assert.Contains("[texture 756x384]", second);   // buttons painted with the circus capsules
         Assert.Contains("[texture 16x96]", second);     // the distance slider painted over
         Assert.Contains("[texture 32x10]", second);     // the frame's bulbs
     }
