@@ -39,8 +39,8 @@ namespace RepoMenu
                 lastScene = scene;
                 cache.Clear();
             }
-            // Walking forwards, and stepping on only past an entry that stays, runs the commands due
-            // together in the order they were queued without RemoveAt skipping entries.
+            // Walking forwards runs commands that fall due together in the order they were queued;
+            // the index moves on only past an entry that stays, so RemoveAt skips none.
             for (int i = 0; i < pending.Count;)
             {
                 if (Time.unscaledTime < pending[i].time) { i++; continue; }
