@@ -50,7 +50,7 @@ internal static class RuleHooks
     internal static void ShootPost(ItemGun __instance)
     {
         // Shots are ignored until the shared SuppressedUntil time has passed.
-        if (Time.unscaledTime < suppressCheck()) return;
+        if (Time.unscaledTime < SuppressedUntil) return;
         // only react if the local player is (still) holding the gun
         var holder = Game.Get(Game.Get(__instance, "physGrabObject") as PhysGrabObject, "lastPlayerGrabbing")
             as PlayerAvatar;
@@ -222,6 +222,4 @@ internal static class RuleHooks
         if (!Game.IsHost) return;
         Fire(TRIG_VALUABLE_EXTRACTED, Game.LocalAvatar);
     }
-
-    private static float suppressCheck() => SuppressedUntil;
 }
