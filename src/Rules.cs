@@ -188,17 +188,17 @@ namespace RepoMenu
             var players = Game.Players;
             if (players != null)
             {
-                var now2 = new HashSet<PlayerAvatar>();
+                var present = new HashSet<PlayerAvatar>();
                 foreach (var p in players)
-                    if (p != null) now2.Add(p);
+                    if (p != null) present.Add(p);
                 if (knownPlayers != null)
                 {
-                    foreach (var p in now2)
+                    foreach (var p in present)
                         if (!knownPlayers.Contains(p)) Fire(31, p);
                     foreach (var p in knownPlayers)
-                        if (p == null || !now2.Contains(p)) { Fire(32, Game.LocalAvatar); break; }
+                        if (p == null || !present.Contains(p)) { Fire(32, Game.LocalAvatar); break; }
                 }
-                knownPlayers = now2;
+                knownPlayers = present;
             }
 
             // haul goal reached (fires once when the haul crosses the goal during a level)
@@ -269,8 +269,8 @@ namespace RepoMenu
                 {
                     int view = av.photonView != null ? av.photonView.ViewID : 0;
                     bool low = (float)cur / maxh < 0.25f;
-                    lowHealthState.TryGetValue(view, out bool wBelow);
-                    if (low && !wBelow) Fire(19, av);
+                    lowHealthState.TryGetValue(view, out bool wasLow);
+                    if (low && !wasLow) Fire(19, av);
                     lowHealthState[view] = low;
                 }
             }
@@ -700,7 +700,7 @@ namespace RepoMenu
                         if (IsLocalTarget(targetActor)) GagFx.Heartbeat(10f);
                         break;
 
-                    case 41: // kick the triggering player (host only)
+                    case KickAction: // kick the triggering player (host only)
                         if (Game.InRoom && Game.IsHost)
                         {
                             if (IsLocalTarget(targetActor)) Log("KICK skipped: the triggering player is you.");
@@ -981,9 +981,9 @@ namespace RepoMenu
         {
             if (deferred.Count > 0)
             {
-                var now = deferred.ToArray();
+                var due = deferred.ToArray();
                 deferred.Clear();
-                foreach (var a in now)
+                foreach (var a in due)
                 {
                     try { a(); }
                     catch (Exception e) { Plugin.LogWarn("Rules UI action failed: " + e.Message); }
@@ -1107,7 +1107,7 @@ namespace RepoMenu
             "Toggle God Mode Everyone", "Make Valuables Orbit", "Spawn Valuable At Triggering Player", "Reveal The Map",
             "Unlock All Extraction Points", "Rocket Launch Triggering Player", "Launch Triggering Player At Nearest Enemy",
             "Launch All Valuables At Triggering Player", "Spin Triggering Player Like A Top", "Anti-Gravity On Triggering Player (10s)",
-            "Drop Everything Everyone Is Holding", "Invisible Triggering Player (10s)", "(Removed)", "Confetti Burst At Triggering Player",
+            "Drop Everything Everyone Is Holding", "Invisible Triggering Player (10s)", Removed, "Confetti Burst At Triggering Player",
             "Set All Valuables To $1", "Give Triggering Player A Random Item", "Spawn Random Enemy Behind Triggering Player",
             "Force Everyone To Tumble", "Spawn Random Enemy On Triggering Player", "Camera Shake On Triggering Player (5s)",
             "Camera Spin On Triggering Player (4s)", "Slow Zoom On Triggering Player (6s)", "Look Drift On Triggering Player (10s)",
@@ -1442,13 +1442,13 @@ namespace RepoMenu
             r.TimerSeconds = Mathf.Clamp(r.TimerSeconds <= 0f ? 30f : r.TimerSeconds, 1f, 3600f);
             r.NextTimer = 0f;
             if (r.OrTriggers == null) r.OrTriggers = new List<int>();
-            if (r.OrTriggers.Count > 6) r.OrTriggers.RemoveRange(6, r.OrTriggers.Count - 6);
+            if (r.OrTriggers.Count > MaxOrTriggers) r.OrTriggers.RemoveRange(MaxOrTriggers, r.OrTriggers.Count - MaxOrTriggers);
             for (int i = 0; i < r.OrTriggers.Count; i++) r.OrTriggers[i] = Mathf.Clamp(r.OrTriggers[i], 0, TriggerNames.Length - 1);
             if (r.Conditions == null) r.Conditions = new List<RuleCondition>();
             if (r.Steps == null) r.Steps = new List<RuleStep>();
             r.Conditions.RemoveAll(c => c == null);
             r.Steps.RemoveAll(s => s == null);
-            if (r.Conditions.Count > 6) r.Conditions.RemoveRange(6, r.Conditions.Count - 6);
+            if (r.Conditions.Count > MaxConditions) r.Conditions.RemoveRange(MaxConditions, r.Conditions.Count - MaxConditions);
             if (r.Steps.Count > MaxSteps) r.Steps.RemoveRange(MaxSteps, r.Steps.Count - MaxSteps);
             foreach (var c in r.Conditions)
             {
@@ -1751,9 +1751,9 @@ namespace RepoMenu
             }
 
             UnityEngine.GUILayout.BeginHorizontal();
-            if (r.OrTriggers.Count < 6 && GUILayout.Button("+ OR event"))
+            if (r.OrTriggers.Count < MaxOrTriggers && GUILayout.Button("+ OR event"))
                 Defer(() => { r.OrTriggers.Add(1); MarkDirty(); });
-            if (r.Conditions.Count < 6 && GUILayout.Button("+ AND condition"))
+            if (r.Conditions.Count < MaxConditions && GUILayout.Button("+ AND condition"))
                 Defer(() => { r.Conditions.Add(new RuleCondition { Kind = 0, Value = 50f }); MarkDirty(); });
             UnityEngine.GUILayout.EndHorizontal();
 
