@@ -21,8 +21,7 @@ namespace RepoMenu
                 Last = "/" + command + ": command handler not available (load into a level first)";
                 return false;
             }
-            object r;
-            bool ok = Game.CallResult(h, "Execute", out r, command, true) && r is bool && (bool)r;
+            bool ok = Game.CallResult(h, "Execute", out object r, command, true) && r is true;
             Last = ok ? ("/" + command + ": sent") : ("/" + command + ": refused (host only / wrong place / not in a run)");
             return ok;
         }
@@ -55,15 +54,13 @@ namespace RepoMenu
         static readonly Dictionary<string, List<string>> cache = new Dictionary<string, List<string>>();
         internal static List<string> Suggest(string partial)
         {
-            List<string> cached;
             // The cached list instance is shared with callers. Empty results are cached too and
             // stay until the scene changes or ClearCache runs.
-            if (cache.TryGetValue(partial, out cached)) return cached;
+            if (cache.TryGetValue(partial, out var cached)) return cached;
             List<string> names = new List<string>();
             DebugCommandHandler h = Game.Commands;
-            object r;
-            if (Game.Alive(h) && Game.CallResult(h, "GetSuggestions", out r, partial, true) && r is IEnumerable<string>)
-                names.AddRange((IEnumerable<string>)r);
+            if (Game.Alive(h) && Game.CallResult(h, "GetSuggestions", out object r, partial, true) && r is IEnumerable<string> found)
+                names.AddRange(found);
             cache[partial] = names;
             return names;
         }
