@@ -173,9 +173,7 @@ namespace RepoMenu
                     if (!lightSaved || light != savedLight) { lightWasOn = light.enabled; savedLight = light; lightSaved = true; }
                     // Blackout wins over flicker. Flicker uses a 0.22s period, lit for the first
                     // 0.11s, so about 4.5 blinks per second.
-                    bool on = !blackout && (flicker
-                        ? Mathf.Repeat(t, 0.22f) < 0.11f
-                        : false);
+                    bool on = !blackout && flicker && Mathf.Repeat(t, 0.22f) < 0.11f;
                     light.enabled = on;
                 }
             }
