@@ -31,11 +31,7 @@ namespace RepoMenu
         internal static Texture2D Art;
         // Per-tab pixel icons, small + large.
         static readonly string[] IconNames = { "status", "player", "players", "upgrades", "spawn", "level", "mobs", "teleport", "wip", "fun", "esp", "inspect", "profiles", "cosmetics", "visuals", "audio", "extras", "dev", "settings", "target", "freeze", "fire", "key", "shield", "bolt" };
-        /// <summary>
-        /// Both arrays must be at least IconNames.Length (25) long. A longer name list throws in
-        /// Init's loop, which drops the whole skin into Fallback.
-        /// </summary>
-        static readonly Texture2D[] iconSm = new Texture2D[25], iconLg = new Texture2D[25];
+        static readonly Texture2D[] iconSm = new Texture2D[IconNames.Length], iconLg = new Texture2D[IconNames.Length];
         /// <summary>
         /// Returns null both for an out-of-range index and for an icon whose file did not load, so
         /// callers must handle null either way.
@@ -101,12 +97,11 @@ namespace RepoMenu
             {
                 byte[] bytes = LoadBytes(name);
                 if (bytes == null) return null;
-                // This is a file path, not a folder. "font_body.ttf" is written as
-                // RepoMenu_font_body.ttf in the cache folder.
-                string dir = Path.Combine(Paths.CachePath, "RepoMenu_" + name);
-                try { Directory.CreateDirectory(Paths.CachePath); File.WriteAllBytes(dir, bytes); }
-                catch (IOException) { if (!File.Exists(dir)) return null; } // another client holds our (identical) copy
-                var f = new Font(dir);
+                // "font_body.ttf" is written as RepoMenu_font_body.ttf in the cache folder.
+                string path = Path.Combine(Paths.CachePath, "RepoMenu_" + name);
+                try { Directory.CreateDirectory(Paths.CachePath); File.WriteAllBytes(path, bytes); }
+                catch (IOException) { if (!File.Exists(path)) return null; } // another client holds our (identical) copy
+                var f = new Font(path);
                 f.hideFlags = HideFlags.HideAndDontSave;
                 // Sanity: the font must actually rasterize a glyph or we fall back.
                 f.RequestCharactersInTexture("A", size);
