@@ -46,11 +46,11 @@ namespace RepoMenu
         /// <summary>
         /// Per-row slider fill strips, each 16x96, cut from sliders.png.
         /// </summary>
-        private static readonly Texture2D[] bodies = new Texture2D[Sliders];
+        private static readonly Texture2D[] fills = new Texture2D[Sliders];
         /// <summary>
-        /// Per-row slider track strips, cut from the same rows as bodies but at x 40.
+        /// Per-row slider track strips, cut from the same rows as fills but at x 40.
         /// </summary>
-        private static readonly Texture2D[] rests = new Texture2D[Sliders];
+        private static readonly Texture2D[] tracks = new Texture2D[Sliders];
         private static Texture2D bigs, lefts, rights, switches, sliders, note, candy, bulbs;
 
         // big.png: items drawn as one wide piece - item, left wing end, right wing start (in 2px units).
@@ -59,7 +59,7 @@ namespace RepoMenu
         /// Centre stretch of each big.png entry, in the same order as big; entries stay null when
         /// big.png is absent.
         /// </summary>
-        private static readonly Texture2D[] bigMiddles = new Texture2D[6];
+        private static readonly Texture2D[] bigMiddles = new Texture2D[big.Length];
 
         /// <summary>
         /// False before Init runs, so the layout wrappers use the stock controls.
@@ -111,9 +111,8 @@ namespace RepoMenu
                 // GetPixels counts y from the bottom, so row 0 is the top 96px band: row i starts
                 // at height - (i+1)*96.
                 var y = sliders.height - (i + 1) * 96;
-                // The body strip starts at x 24, the value of Items used here as a pixel offset.
-                bodies[i] = Slice(sliders, Items, y, 16, 96);
-                rests[i] = Slice(sliders, 40, y, 16, 96);
+                fills[i] = Slice(sliders, 24, y, 16, 96);
+                tracks[i] = Slice(sliders, 40, y, 16, 96);
             }
             bigs = Theme.LoadAsset("big.png");
             if (bigs != null)
@@ -376,10 +375,10 @@ namespace RepoMenu
             var slot = 1f - (frame + 1f) / 4f;
             // The track starts 12px in and tiles the 16px strip; the fill is drawn over it from
             // the left up to the handle.
-            DrawTextureWithTexCoords(new Rect(s.x + 12f, s.y, s.width - 12f, 24f), rests[row],
+            DrawTextureWithTexCoords(new Rect(s.x + 12f, s.y, s.width - 12f, 24f), tracks[row],
                 new Rect(0f, slot, (s.width - 12f) / 16f, 0.25f));
             if (fill > 0f)
-                DrawTextureWithTexCoords(new Rect(s.x + 12f, s.y, fill, 24f), bodies[row],
+                DrawTextureWithTexCoords(new Rect(s.x + 12f, s.y, fill, 24f), fills[row],
                     new Rect(0f, slot, fill / 16f, 0.25f));
             // sliders.png holds 40 cells from top to bottom, 4 frames for each of 10 rows.
             var cell = row * 4 + frame;
