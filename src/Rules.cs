@@ -1407,7 +1407,7 @@ namespace RepoMenu
                 if (count < 1 || count > MaxSteps || data.Length != count * 2 + 2) return;
                 var codes = new int[count];
                 var offsets = new float[count];
-                float margin = 0f;
+                float longest = 0f;
                 for (int i = 0; i < count; i++)
                 {
                     codes[i] = Convert.ToInt32(data[1 + i * 2]);
@@ -1415,11 +1415,11 @@ namespace RepoMenu
                     if (codes[i] == KickAction) codes[i] = -1;   // kick is host-only: never run it from a peer event
                     int o = Mathf.Clamp(Convert.ToInt32(data[2 + i * 2]), 0, Mathf.RoundToInt(MaxPlanSeconds * 10f));
                     offsets[i] = o / 10f;
-                    if (offsets[i] > margin) margin = offsets[i];
+                    if (offsets[i] > longest) longest = offsets[i];
                 }
                 int target = Convert.ToInt32(data[count * 2 + 1]);
                 // local rules must not retrigger off this plan within the plan length
-                suppressUntil = Mathf.Max(suppressUntil, Time.unscaledTime + margin + 1.5f);
+                suppressUntil = Mathf.Max(suppressUntil, Time.unscaledTime + longest + 1.5f);
                 RunPlan(codes, offsets, target);
             }
             catch { }
@@ -1562,8 +1562,7 @@ namespace RepoMenu
             // Changes are deferred so no list is rebuilt while its own click is being handled.
             if (GUILayout.Button((current >= 0 && current < options.Length ? options[current] : "?") + (open ? "   [^]" : "   [v]"), Theme.ButtonLeft, UnityEngine.GUILayout.ExpandWidth(true)))
             {
-                string pid = id;
-                Defer(() => { openPicker = openPicker == pid ? null : pid; pickerFilter = ""; pickerFilterApplied = ""; pickerScroll = Vector2.zero; });
+                Defer(() => { openPicker = openPicker == id ? null : id; pickerFilter = ""; pickerFilterApplied = ""; pickerScroll = Vector2.zero; });
             }
             if (open)
             {
