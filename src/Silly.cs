@@ -293,15 +293,15 @@ namespace RepoMenu
             // The dark plate is the text width plus 5px on each side, 20px tall and centred
             // vertically.
             var textW = bareStyle.CalcSize(drawn).x - bareStyle.padding.horizontal;
-            var text = new Rect(leftAlign ? r.x + bareStyle.padding.left - 5f
+            var plate = new Rect(leftAlign ? r.x + bareStyle.padding.left - 5f
                 : r.x + (r.width - textW) * 0.5f - 5f, r.y + (r.height - 20f) * 0.5f, textW + 10f, 20f);
             // Drawn first and 2px larger, this white plate shows as an outline around the dark
             // one.
-            if (selected) DrawTexture(new Rect(text.x - 2f, text.y - 2f, text.width + 4f, text.height + 4f), Texture2D.whiteTexture);
+            if (selected) DrawTexture(new Rect(plate.x - 2f, plate.y - 2f, plate.width + 4f, plate.height + 4f), Texture2D.whiteTexture);
             var keep = GUI.color;
             // The alpha is scaled by the current one, so disabled buttons stay half faded.
             GUI.color = new Color(0.08f, 0.02f, 0.06f, (selected || hover ? 0.95f : 0.68f) * keep.a);
-            DrawTexture(text, Texture2D.whiteTexture);
+            DrawTexture(plate, Texture2D.whiteTexture);
             GUI.color = keep;
             bareStyle.Draw(r, drawn, false, false, false, false);
             color = old;
@@ -320,7 +320,7 @@ namespace RepoMenu
         }
 
         /// <summary>Combined-object sheet entry, drawn as 3 pieces: raw left wing cropped to its cap, center stretched, right wing. False falls back to the 32px pair.</summary>
-        private static bool DrawBig(Rect r, int item, int f)
+        private static bool DrawBig(Rect r, int item, int frame)
         {
             if (bigs == null) return false;
             for (var i = 0; i < big.Length; i++)
@@ -334,7 +334,7 @@ namespace RepoMenu
                 // Too narrow for the wings, so the caller draws the 32px pieces.
                 if (stretch < 8f) return false;
                 var y = Mathf.Round(r.y + (r.height - 48f) * 0.5f);
-                var slot = 1f - (f + 1f) / 8f;
+                var slot = 1f - (frame + 1f) / 8f;
                 DrawTextureWithTexCoords(new Rect(r.x + left, y, stretch, 48f), bigMiddles[i],
                     new Rect(0f, slot, Mathf.Max(1f, Mathf.Round(stretch / bigMiddles[i].width)), 0.125f));
                 // Texture coordinates treat the sheet as 1152px wide, six cells of 192px.
@@ -369,7 +369,7 @@ namespace RepoMenu
             // The row comes from the range and the vertical position, so different sliders pick
             // different art; for example, min 0, max 1 at y 100 gives (13 + 2) % 10 = 5.
             var row = (Mathf.Abs((int)(min * 7f + max * 13f)) + (int)(s.y / 34f)) % Sliders;
-            var fill = Mathf.Round(t * (s.width - 24f));   // whole pixels so the stretched body stays crisp
+            var fill = Mathf.Round(t * (s.width - 24f));   // whole pixels so the stretched fill stays crisp
             // The frame moves with both time and value, so dragging the slider also animates it.
             var frame = (int)(t * 40f + Time.unscaledTime * 5f) % 4;
             var slot = 1f - (frame + 1f) / 4f;
