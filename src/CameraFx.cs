@@ -140,8 +140,7 @@ namespace RepoMenu
                 // degrees upward.
                 Vector3 back = (-t.forward + Vector3.up * 0.12f).normalized;
                 float dist = Mathf.Clamp(Distance, 0.5f, 12f);
-                RaycastHit hit;
-                if (Physics.SphereCast(origin, 0.15f, back, out hit, dist, ~0, QueryTriggerInteraction.Ignore))
+                if (Physics.SphereCast(origin, 0.15f, back, out RaycastHit hit, dist, ~0, QueryTriggerInteraction.Ignore))
                     dist = Mathf.Max(0.3f, hit.distance - 0.1f);
                 t.position = origin + back * dist;
             }

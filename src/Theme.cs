@@ -105,8 +105,7 @@ namespace RepoMenu
                 f.hideFlags = HideFlags.HideAndDontSave;
                 // Sanity: the font must actually rasterize a glyph or we fall back.
                 f.RequestCharactersInTexture("A", size);
-                CharacterInfo ci;
-                if (f.GetCharacterInfo('A', out ci, size) && ci.advance > 0) return f;
+                if (f.GetCharacterInfo('A', out CharacterInfo ci, size) && ci.advance > 0) return f;
             }
             catch (Exception e) { Plugin.LogWarn("Pixel font " + name + ": " + e.Message); }
             return null;
@@ -347,7 +346,7 @@ namespace RepoMenu
         /// </summary>
         static void Fallback()
         {
-            var sk = GUI.skin != null ? GUI.skin : null;
+            var sk = GUI.skin;
             if (Skin == null) Skin = sk;
             if (Window == null) Window = new GUIStyle();
             if (Box == null) Box = new GUIStyle();
@@ -392,7 +391,7 @@ namespace RepoMenu
             if (e.type == EventType.Repaint)
             {
                 // A faint accent wash at 10% alpha marks the hovered row.
-                if (hot) { GUI.color = new Color(1f, 0.83f, 0.36f, 0.10f); GUI.DrawTexture(r, Texture2D.whiteTexture); }
+                if (hot) { GUI.color = new Color(Accent.r, Accent.g, Accent.b, 0.10f); GUI.DrawTexture(r, Texture2D.whiteTexture); }
                 GUI.color = new Color(1f, 1f, 1f, enabled ? 1f : 0.45f);
                 // Inset 4 px, 52x36 switch. The label starts at 68, which leaves a 12 px gap after
                 // the switch.
